@@ -22,5 +22,14 @@ if [ -z "$(psql_admin -c "SELECT 1 FROM pg_database WHERE datname = 'dbidiom'")"
 fi
 
 dotnet build tests/DbIdiom.Tests
+dotnet build stubs/SqlServer
+
+# The SQL Server stand-in, for the tests' SqlClient connection string.
+sqlserver_port=${DBIDIOM_SQLSERVER_PORT:-14330}
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$sqlserver_port" \
+  "Host=127.0.0.1;Port=5432;Database=dbidiom;Username=dbidiom;Password=dbidiom" &
+sqlserver_pid=$!
+trap 'kill $sqlserver_pid 2>/dev/null || true' EXIT
+for _ in $(seq 30); do (echo >"/dev/tcp/127.0.0.1/$sqlserver_port") 2>/dev/null && break; sleep 1; done
 
 dotnet test tests/DbIdiom.Tests --no-build
