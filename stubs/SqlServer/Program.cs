@@ -391,7 +391,7 @@ namespace SqlServer
 				case 0x68:
 					return 0 != request[value];
 				case 0x6D:
-					return 4 == size ? BitConverter.ToSingle(request, value) : BitConverter.ToDouble(request, value);
+					return 4 == size ? (object)BitConverter.ToSingle(request, value) : BitConverter.ToDouble(request, value);
 				default:
 					return size switch
 					{
