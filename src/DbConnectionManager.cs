@@ -90,15 +90,14 @@ namespace DbIdiom
 				if (suppressFinalize)
 				{
 					GC.SuppressFinalize(this);
+
+					// Unlink the connection behavior; the finalizer leaves it and the connection
+					// alone, as another scope may be using them or the connection may be finalized.
+
+					UnlinkBehavior_();
+
+					this.Close();
 				}
-
-				// Unlink the connection behavior
-
-				UnlinkBehavior_();
-
-				// From the finalizer, this touches a connection that may already have been
-				// finalized.
-				this.Close();
 			}
 		}
 

@@ -69,11 +69,14 @@ namespace DbIdiom
 				if (suppressFinalize)
 				{
 					GC.SuppressFinalize(this);
+
+					// Commit or Rollback the transaction, then release it; the finalizer leaves
+					// them to the connection, which may be in use or finalized.
+
+					CommitOrRollbackTransaction();
+
+					Transaction_.Dispose();
 				}
-
-				// Commit or Rollback the transaction
-
-				CommitOrRollbackTransaction();
 			}
 		}
 

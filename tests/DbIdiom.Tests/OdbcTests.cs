@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 using DbIdiom.Odbc;
 using DbIdiom.Odbc.Extensions;
@@ -112,8 +113,25 @@ namespace DbIdiom.Tests
 				}
 
 				Assert.Equal(new[] { 1 }, util.Execute("SELECT n FROM odbc_tx".AsOdbcText(), OdbcDataReaderMethods.TakeAll(ReadN)));
+				DropTransactionScope(util);
+			}
+
+			// The dropped scope's finalizer leaves alone the transaction that is running now.
+			using (util.GetConnectionScope(DbConnectionScopeBehavior.StartConnected))
+			using (DbTransactionScope tx = util.CreateDbTransactionScope())
+			{
+				GC.Collect();
+				GC.WaitForPendingFinalizers();
+				util.Execute("INSERT INTO odbc_tx VALUES (3)".AsOdbcText());
+				tx.Complete();
 			}
 		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static void DropTransactionScope(OdbcDbUtil util) => util.CreateDbTransactionScope();
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static void DropConnectionScope(OdbcDbUtil util) => util.GetConnectionScope(DbConnectionScopeBehavior.OpenClosePerCommandExecution);
 
 		[Fact]
 		public void ConnectionScopesOpenAndCloseAsTheirBehaviorSays()
@@ -138,8 +156,12 @@ namespace DbIdiom.Tests
 			}
 			Assert.Equal(ConnectionState.Closed, scope.State);
 
+			DropConnectionScope(util);
 			using (scope = util.GetConnectionScope(DbConnectionScopeBehavior.StartConnected))
 			{
+				// A dropped scope's finalizer neither closes the connection nor resets the behavior.
+				GC.Collect();
+				GC.WaitForPendingFinalizers();
 				Assert.Equal(ConnectionState.Open, scope.State);
 			}
 			Assert.Equal(ConnectionState.Closed, scope.State);
