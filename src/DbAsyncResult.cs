@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 
 namespace DbIdiom
@@ -73,6 +74,12 @@ namespace DbIdiom
 					}
 				}
 
+				// A failed end call or mapper is thrown here, to the reader of Result.
+				if (null != Exception_)
+				{
+					ExceptionDispatchInfo.Throw(Exception_);
+				}
+
 				return Result_;
 			}
 			internal set
@@ -89,6 +96,15 @@ namespace DbIdiom
 			}
 		}
 
+		/// <summary>
+		/// Ends the wait with the error that the completion met; the callback is not called.
+		/// </summary>
+		internal void SetException(Exception exception)
+		{
+			Exception_ = exception;
+			HasResult_ = true;
+		}
+
 		#endregion
 
 		#region Fields
@@ -99,6 +115,8 @@ namespace DbIdiom
 		volatile bool HasResult_;
 
 		T Result_;
+
+		Exception Exception_;
 
 		#endregion
 	}

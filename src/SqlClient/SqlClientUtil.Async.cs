@@ -137,12 +137,24 @@ namespace DbIdiom.SqlClient
 
 			public void OnExecution(IAsyncResult async_result)
 			{
-				// If the end call or the mapper throws here, Result is never set, and a reader of
-				// Result keeps waiting.
-				using (XmlReader reader = EndExecuteXmlReader_(async_result))
+				// If the end call or the mapper throws here, the error goes to the reader of
+				// Result, not to the pool thread.
+				T result;
+
+				try
 				{
-					Result_.Result = Mapper_(reader);
+					using (XmlReader reader = EndExecuteXmlReader_(async_result))
+					{
+						result = Mapper_(reader);
+					}
 				}
+				catch (Exception e)
+				{
+					Result_.SetException(e);
+					return;
+				}
+
+				Result_.Result = result;
 			}
 
 			#endregion

@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 
 using DbIdiom.SqlClient;
 using DbIdiom.SqlClient.Extensions;
@@ -19,6 +20,14 @@ namespace DbIdiom.Tests
 			?? "Server=127.0.0.1,14330;Database=dbidiom;User Id=dbidiom;Password=dbidiom;";
 
 		static readonly Func<SqlDataReader, int> ReadN = r => r.GetInt32(0);
+
+		/// <summary>
+		/// A failed asynchronous query throws its error from Result, within a bound wait.
+		/// </summary>
+		static void AssertResultFails<T>(DbAsyncResult<T> result)
+		{
+			Assert.ThrowsAsync<SqlException>(() => Task.Run(() => result.Result).WaitAsync(TimeSpan.FromSeconds(10))).GetAwaiter().GetResult();
+		}
 
 		static SqlClientUtil Util(string table)
 		{
@@ -108,6 +117,9 @@ namespace DbIdiom.Tests
 				Assert.True(deleted.AsyncWaitHandle.WaitOne(10000));
 				Assert.Equal(2, deleted.Result);
 				Assert.Equal(3, util.ExecuteAsync("SELECT n FROM sql_async".AsSqlText(), SqlClientDataReaderMethods.FirstOrDefault(ReadN)).Result);
+
+				AssertResultFails(util.ExecuteAsync("SELECT n FROM sql_missing".AsSqlText(), ReadN));
+				AssertResultFails(util.ExecuteAsync("DELETE FROM sql_missing".AsSqlText()));
 			}
 		}
 
@@ -128,6 +140,8 @@ namespace DbIdiom.Tests
 				util.ExecuteAsync(query.AsSqlText("n".AsSqlParameter(2)), SqlClientXmlReaderMethods.ReadAllOuterXml(), r => { called = r; callback.Set(); });
 				Assert.True(callback.Wait(10000));
 				Assert.Equal("<item>1</item>" + Environment.NewLine, called);
+
+				AssertResultFails(util.ExecuteAsync("SELECT xmlelement(name item, n) FROM sql_missing".AsSqlText(), SqlClientXmlReaderMethods.ReadAllOuterXml()));
 			}
 		}
 
