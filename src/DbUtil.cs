@@ -86,7 +86,11 @@ namespace DbIdiom
                     return reader.HasRows ? mapper(reader) : default(T); } }); }
         
         public T Execute<T>(DbExecuteCommand<TCommand, TParameter> argument)
-        { return this.ExecuteCore(argument, (TCommand cmd) => (T)cmd.ExecuteScalar()); }
+        { return this.ExecuteCore(argument,
+            (TCommand cmd) => {
+                // A NULL value or no row gives default(T), as Execute with a mapper does for no rows.
+                object value = cmd.ExecuteScalar();
+                return null == value || value is DBNull ? default(T) : (T)value; }); }
         
         /// <summary>
         /// Returns the affected row count reported by the provider.

@@ -67,6 +67,9 @@ namespace DbIdiom.Tests
 				int updated = util.Execute("UPDATE odbc_count SET n = n * ? WHERE n >= ?".AsOdbcText("m".AsOdbcParameter(10), "f".AsOdbcParameter(4)));
 				Assert.Equal(2, updated);
 				Assert.Equal(96L, util.Execute<long>("SELECT sum(n) FROM odbc_count".AsOdbcText()));
+				// A NULL value or no row gives default(T), as a query with no rows does.
+				Assert.Equal(0L, util.Execute<long>("SELECT sum(n) FROM odbc_count WHERE n > 99".AsOdbcText()));
+				Assert.Equal(0, util.Execute<int>("SELECT n FROM odbc_count WHERE n > 99".AsOdbcText()));
 			}
 		}
 
