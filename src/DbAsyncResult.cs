@@ -97,12 +97,26 @@ namespace DbIdiom
 		}
 
 		/// <summary>
-		/// Ends the wait with the error that the completion met; the callback is not called.
+		/// Sets Result from the completion. If the end call or the mapper in it throws, the wait
+		/// ends with that error for the reader of Result, not on the pool thread, and the callback
+		/// is not called.
 		/// </summary>
-		internal void SetException(Exception exception)
+		internal void Complete(Func<T> completion)
 		{
-			Exception_ = exception;
-			HasResult_ = true;
+			T result;
+
+			try
+			{
+				result = completion();
+			}
+			catch (Exception exception)
+			{
+				Exception_ = exception;
+				HasResult_ = true;
+				return;
+			}
+
+			Result = result;
 		}
 
 		#endregion

@@ -88,18 +88,14 @@ namespace DbIdiom
             
             public void OnExecution(IAsyncResult async_result)
             { 
-                T result;
                 // The reader is disposed once mapping is done, so the mapper must copy everything
                 // it needs.
-                try {
-                    using (var reader = this.EndExecuteReader_(async_result) as TDataReader)
-                    { 
-                        // Same empty rule as the synchronous Execute: no rows gives default(T), and
-                        // the mapper is not called.
-                        result = reader.HasRows ? this.Mapper_(reader) : default(T); } }
-                // A failing end call or mapper goes to the reader of Result, not to the pool thread.
-                catch (Exception e) { this.Result_.SetException(e); return; }
-                this.Result_.Result = result; }
+                this.Result_.Complete(() => {
+                using (var reader = this.EndExecuteReader_(async_result) as TDataReader)
+                { 
+                    // Same empty rule as the synchronous Execute: no rows gives default(T), and
+                    // the mapper is not called.
+                    return reader.HasRows ? this.Mapper_(reader) : default(T); } }); }
         }
         
         /// <summary>
@@ -117,12 +113,7 @@ namespace DbIdiom
             }
             
             public void OnExecution(IAsyncResult async_result)
-            { 
-                int result;
-                // As above, a failing end call goes to the reader of Result.
-                try { result = this.EndExecuteNonQuery_(async_result); }
-                catch (Exception e) { this.Result_.SetException(e); return; }
-                this.Result_.Result = result; }
+            { this.Result_.Complete(() => this.EndExecuteNonQuery_(async_result)); }
         }
         #endregion
     }

@@ -139,22 +139,13 @@ namespace DbIdiom.SqlClient
 			{
 				// If the end call or the mapper throws here, the error goes to the reader of
 				// Result, not to the pool thread.
-				T result;
-
-				try
+				Result_.Complete(() =>
 				{
 					using (XmlReader reader = EndExecuteXmlReader_(async_result))
 					{
-						result = Mapper_(reader);
+						return Mapper_(reader);
 					}
-				}
-				catch (Exception e)
-				{
-					Result_.SetException(e);
-					return;
-				}
-
-				Result_.Result = result;
+				});
 			}
 
 			#endregion
