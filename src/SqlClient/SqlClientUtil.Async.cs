@@ -101,11 +101,11 @@ namespace DbIdiom.SqlClient
 			{
 				DbAsyncResult<T> result = new DbAsyncResult<T> { ResultCallback = resultCallback };
 
-				AsyncXmlReader<T> udt = new AsyncXmlReader<T>(mapper, result, cmd.EndExecuteXmlReader);
+				AsyncXmlReader<T> ctx = new AsyncXmlReader<T>(mapper, result, cmd.EndExecuteXmlReader);
 
 				// The helper is passed as the state and its method as the callback, so completion
 				// maps the reader into this result.
-				result.AsyncResult = cmd.BeginExecuteXmlReader(udt.OnExecution, udt);
+				result.AsyncResult = cmd.BeginExecuteXmlReader(ctx.OnExecution, ctx);
 
 				return result;
 			});
