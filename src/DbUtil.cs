@@ -96,7 +96,7 @@ namespace DbIdiom
         /// Returns the affected row count reported by the provider.
         /// </summary>
         public int Execute(DbExecuteCommand<TCommand, TParameter> argument)
-        { return this.ExecuteCore(argument, (TCommand cmd) => ((DbCommand)cmd).ExecuteNonQuery()); }
+        { return this.ExecuteCore(argument, (TCommand cmd) => cmd.ExecuteNonQuery()); }
         #endregion
     }
 }
