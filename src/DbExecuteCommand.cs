@@ -35,23 +35,20 @@ namespace DbIdiom
         public static DbExecuteCommand<TCommand, TParameter> AsStoredProcedure(string commandText, params TParameter[] parameters)
         {
             var result = DbExecuteCommand<TCommand, TParameter>.Create(commandText, parameters);
-            var command = result.Command;
             // The command type is the only difference between the three factory methods.
-            command.CommandType = CommandType.StoredProcedure;
+            result.Command.CommandType = CommandType.StoredProcedure;
             return result;
         }
         public static DbExecuteCommand<TCommand, TParameter> AsText(string commandText, params TParameter[] parameters)
         {
             var result = DbExecuteCommand<TCommand, TParameter>.Create(commandText, parameters);
-            var command = result.Command;
-            command.CommandType = CommandType.Text;
+            result.Command.CommandType = CommandType.Text;
             return result;
         }
         public static DbExecuteCommand<TCommand, TParameter> AsTableDirect(string commandText, params TParameter[] parameters)
         {
             var result = DbExecuteCommand<TCommand, TParameter>.Create(commandText, parameters);
-            var command = result.Command;
-            command.CommandType = CommandType.TableDirect;
+            result.Command.CommandType = CommandType.TableDirect;
             return result;
         }
         #endregion
