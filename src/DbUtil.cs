@@ -24,7 +24,7 @@ namespace DbIdiom
             this.ExecutionManager_ = new DbExecutionManager<TConnection, TCommand, TParameter>(connection);
         }
         
-        #region [ Methods for Creating the missing DbTransactionScope ]
+        #region [ Methods for creating DbTransactionScope ]
         
         /// <summary>
         /// The transaction is started on the shared connection, so that connection must be open by
